@@ -5,6 +5,13 @@ using Microsoft.UI.Dispatching;
 
 namespace CalneLio;
 
+public enum AuthPhase
+{
+    Restoring,
+    SignedOut,
+    SignedIn
+}
+
 /// <summary>
 /// Owns auth phase, settings and subscription state; every change raises Changed for the UI to
 /// re-read.

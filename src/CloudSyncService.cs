@@ -7,6 +7,28 @@ using System.Text.Json.Nodes;
 
 namespace CalneLio;
 
+/// <summary>
+/// A cloud call that failed. IsDefinitiveAuthenticationFailure marks a rejected credential that a
+/// retry cannot fix.
+/// </summary>
+public sealed class CloudSyncException : Exception
+{
+    public int? StatusCode { get; }
+    public bool IsDefinitiveAuthenticationFailure { get; }
+
+    public CloudSyncException(string message) : base(message) { }
+
+    public CloudSyncException(string message, int statusCode, bool isDefinitiveAuthenticationFailure)
+        : base(message)
+    {
+        StatusCode = statusCode;
+        IsDefinitiveAuthenticationFailure = isDefinitiveAuthenticationFailure;
+    }
+}
+
+/// <summary>Exists is false when the account has no settings document yet.</summary>
+public sealed record CloudSettingsResult(bool Exists, VcamControlSettings? Settings, SubscriptionSummary? Subscription);
+
 public sealed class CloudSyncService
 {
     /// <summary>

@@ -283,6 +283,19 @@ internal sealed class EntitlementRefreshState
 }
 
 /// <summary>
+/// Exit codes of the headless <c>--refresh-entitlement</c> run.
+/// </summary>
+public enum EntitlementRefreshExitCode
+{
+    Success = 0,
+    Skipped,
+    SignedOut,
+    AuthenticationFailure,
+    TransientFailure,
+    MissingEntitlement
+}
+
+/// <summary>
 /// Headless refresh of the entitlement lease. Errors are only logged, never shown.
 /// </summary>
 public static class EntitlementRefreshRunner

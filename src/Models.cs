@@ -2,6 +2,62 @@ using System.Text.Json.Serialization;
 
 namespace CalneLio;
 
+public enum FilterControlKey
+{
+    ClearSkin,
+    EyeBags,
+    Wrinkles,
+    Teeth,
+    EyeWhite,
+    EyeSharp
+}
+
+public enum QualityPresetId
+{
+    None,
+    Subtle,
+    Balanced,
+    Crisp
+}
+
+/// <summary>
+/// AppModel writes the value as a uint into the shared settings block, so the order follows the
+/// tone presets.
+/// </summary>
+public enum ToneId
+{
+    Natural,
+    Warm,
+    Soft,
+    Studio,
+    Window,
+    Presenting
+}
+
+public enum PortraitLensPresetId
+{
+    None,
+    Subtle,
+    Balanced,
+    Strong
+}
+
+public enum SubscriptionStatus
+{
+    Unknown,
+    Trialing,
+    Active,
+    PastDue,
+    Canceled,
+    Incomplete
+}
+
+public enum BillingCycle
+{
+    Monthly,
+    Annual
+}
+
 public enum LookPresetId
 {
     None,

@@ -9,6 +9,7 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Controls;
 using SharpGen.Runtime;
 using D3DCompiler = Vortice.D3DCompiler.Compiler;
+using ISwapChainPanelNative = Vortice.WinUI.ISwapChainPanelNative;
 
 namespace CalneLio;
 
@@ -340,7 +341,7 @@ public sealed partial class Nv12PreviewRenderer : IDisposable
         FeatureLevel[] levels = { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 };
 
         var result = D3D11.D3D11CreateDevice(null, DriverType.Hardware, flags, levels,
-            out var device, out var context);
+            out ID3D11Device? device, out ID3D11DeviceContext? context);
         if (result.Failure)
         {
             // Software/WARP fallback when no hardware device is available.

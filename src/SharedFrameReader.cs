@@ -3,6 +3,9 @@ using System.Runtime.InteropServices;
 
 namespace CalneLio;
 
+/// <summary>Geometry of one published NV12 frame; Stride is the byte length of a luma row.</summary>
+public readonly record struct FrameInfo(int Width, int Height, int Stride);
+
 /// <summary>
 /// Opens the shared retouched-preview frame block read-only (global name
 /// first, then local) and waits on its frame-ready event.
@@ -55,6 +58,33 @@ public sealed class SharedFrameReader : IDisposable
     private WaitHandle[]? _waitHandles;
 
     public unsafe bool IsOpen => _base != null;
+
+    /// <summary>Bumped by the producer on every publish; 0 while the reader is not open.</summary>
+    public unsafe int Sequence => _base == null ? 0 : Volatile.Read(ref *(int*)(_base + OffSequence));
+
+    public unsafe int ActiveSlot => _base == null ? -1 : Volatile.Read(ref *(int*)(_base + OffActiveSlot));
+
+    /// <summary>
+    /// The active slot's frame and a pointer to its payload. False while not open or when the
+    /// header does not describe a frame that fits the mapping.
+    /// </summary>
+    public unsafe bool TryGetActive(out FrameInfo info, out int slot, out byte* src)
+    {
+        info = default;
+        src = null;
+        slot = ActiveSlot;
+        if (_base == null || *(uint*)(_base + OffMagic) != Magic || *(uint*)(_base + OffVersion) != Version) return false;
+        if (slot < 0 || slot >= SlotCount) return false;
+        byte* header = _base + OffSlots + slot * SlotBytes;
+        int width = *(int*)(header + SlotOffWidth);
+        int height = *(int*)(header + SlotOffHeight);
+        int stride = *(int*)(header + SlotOffStride);
+        if (width < 1 || width > MaxWidth || height < 1 || height > MaxHeight || stride < width
+            || (long)stride * height * 3 / 2 > MaxPayloadBytes) return false;
+        info = new FrameInfo(width, height, stride);
+        src = _base + HeaderBytes + slot * MaxPayloadBytes;
+        return true;
+    }
 
     public unsafe bool TryOpen(out string? error)
     {

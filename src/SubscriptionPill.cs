@@ -18,7 +18,7 @@ public static class SubscriptionStatusExtensions {
     /// <summary>
     /// Any unrecognised or differently cased value maps to Unknown instead of throwing.
     /// </summary>
-    public static SubscriptionStatus ParseStatus(string raw) => raw switch {
+    public static SubscriptionStatus ParseStatus(this string raw) => raw switch {
         "trialing" => SubscriptionStatus.Trialing,
         "active" => SubscriptionStatus.Active,
         "past_due" => SubscriptionStatus.PastDue,
