@@ -148,6 +148,7 @@ public sealed class MainWindow : Window
         _signedIn.Children.Add(_account);
         _signedIn.Children.Add(signOut);
 
+        _message.CloseButtonClick += (_, _) => _model.ClearMessage();
         _pill.Child = _pillLabel;
         _manage.Click += (_, _) => _ = _model.OpenManageSubscriptionAsync();
 
@@ -325,7 +326,6 @@ public sealed class MainWindow : Window
             Grid.SetRow((FrameworkElement)rows[row], row);
             grid.Children.Add(rows[row]);
         }
-        _message.CloseButtonClick += (_, _) => _model.ClearMessage();
         return grid;
     }
 
