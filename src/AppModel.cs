@@ -61,6 +61,7 @@ public sealed class AppModel
         {
             // Signed-out users still get their locally saved settings.
             Settings = SettingsStore.Load();
+            PushEffective();
             Phase = AuthPhase.SignedOut;
             Notify();
             return;

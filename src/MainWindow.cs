@@ -354,6 +354,8 @@ public sealed class MainWindow : Window
 
     void OnTick()
     {
+        // The camera service may start after the window or restart, so the channel is reopened.
+        if (!_control.IsAvailable) _control.TryOpen(out _);
         if (_previewShowing) _control.Heartbeat();
         var (status, flags) = _producerStatus.Read();
         _cameraStatus.Text = StatusText(status)
