@@ -37,6 +37,7 @@ public sealed class CloudSyncService
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
     private AuthSession? _session;
     private string? _pendingState;
+    private DateTimeOffset _pendingStartedAt;
     private static string SessionPath => Path.Combine(SettingsStore.AppDataDir, "session.json");
     private static string PendingPath => Path.Combine(SettingsStore.AppDataDir, "pending-auth.json");
 
@@ -170,6 +171,7 @@ public sealed class CloudSyncService
         // The random state ties the browser callback to this login attempt.
         var state = Guid.NewGuid().ToString();
         _pendingState = state;
+        _pendingStartedAt = DateTimeOffset.Now;
         // Persist the login challenge so a process restart can still accept
         // the callback, and stale timed-out states cannot survive forever.
         WriteJsonFile(PendingPath, new PendingAuthState
@@ -252,7 +254,8 @@ public sealed class CloudSyncService
     /// </summary>
     private bool PendingStateMatches(string state)
     {
-        if (state == _pendingState)
+        // The in-memory state expires after the same 15 minutes as the file.
+        if (state == _pendingState && DateTimeOffset.Now - _pendingStartedAt < TimeSpan.FromMinutes(15))
         {
             return true;
         }

@@ -136,6 +136,8 @@ public sealed partial class Nv12PreviewRenderer : IDisposable
         {
             try
             {
+                // A failed re-creation leaves no device; it is tried again before anything uses it.
+                if (_device is null) { RecreateDevice(); continue; }
                 // Runs before the suspend check, so a resize while suspended still rebuilds the
                 // buffers and clears them.
                 ApplyPendingResize();
@@ -449,15 +451,16 @@ public sealed partial class Nv12PreviewRenderer : IDisposable
         int height = (int)(packed & 0xFFFFFFFF);
         if (width == _bbWidth && height == _bbHeight) return;
 
-        _bbWidth = width;
-        _bbHeight = height;
-
-        // Every reference to a back buffer must be released before ResizeBuffers, or the call
-        // fails.
+        // Every reference to a back buffer, the context's binding included, must be released
+        // before ResizeBuffers, or the call fails.
+        _context!.UnsetRenderTargets();
         _rtv?.Dispose();
         _rtv = null;
 
         _swapChain.ResizeBuffers(2, (uint)width, (uint)height, Format.B8G8R8A8_UNorm, SwapChainFlags.None);
+        // Recorded only once the buffers have the new size.
+        _bbWidth = width;
+        _bbHeight = height;
         // The scale may have changed along with the size, so the transform is set again.
         ApplySwapChainTransform();
         CreateRenderTarget();
@@ -471,7 +474,7 @@ public sealed partial class Nv12PreviewRenderer : IDisposable
 
     /// <summary>
     /// After a failure it waits up to 1 s and returns to the loop with the device objects null, so
-    /// later iterations throw until the next error path.
+    /// the loop's next pass tries again.
     /// </summary>
     private void RecreateDevice()
     {
@@ -482,6 +485,7 @@ public sealed partial class Nv12PreviewRenderer : IDisposable
         }
         catch (Exception ex)
         {
+            DisposeGpu();
             SetState($"Preview GPU re-init failed: {ex.Message}");
             _stop.WaitOne(1000);
         }
