@@ -451,6 +451,9 @@ public sealed partial class Nv12PreviewRenderer : IDisposable
         int height = (int)(packed & 0xFFFFFFFF);
         if (width == _bbWidth && height == _bbHeight) return;
 
+        _bbWidth = width;
+        _bbHeight = height;
+
         // Every reference to a back buffer, the context's binding included, must be released
         // before ResizeBuffers, or the call fails.
         _context!.UnsetRenderTargets();
@@ -458,9 +461,6 @@ public sealed partial class Nv12PreviewRenderer : IDisposable
         _rtv = null;
 
         _swapChain.ResizeBuffers(2, (uint)width, (uint)height, Format.B8G8R8A8_UNorm, SwapChainFlags.None);
-        // Recorded only once the buffers have the new size.
-        _bbWidth = width;
-        _bbHeight = height;
         // The scale may have changed along with the size, so the transform is set again.
         ApplySwapChainTransform();
         CreateRenderTarget();
