@@ -25,7 +25,7 @@ public static class Program
         WinRT.ComWrappersSupport.InitializeComWrappers();
 
         // Single instance: a second launch redirects and exits.
-        var args0 = AppInstance.GetCurrent().GetActivatedEventArgs();
+        var activationArgs = AppInstance.GetCurrent().GetActivatedEventArgs();
         // The first process to register the key owns it. Every later launch gets back the owner
         // instead.
         var keyInstance = AppInstance.FindOrRegisterForKey(InstanceKey);
@@ -33,13 +33,13 @@ public static class Program
         {
             // Hands this launch's activation (for example a protocol URI) to the running instance
             // before this process exits.
-            RedirectActivationTo(args0, keyInstance);
+            RedirectActivationTo(activationArgs, keyInstance);
             return 0;
         }
 
         // Protocol activations skip the pending-update launch, so the link is handled by the
         // running build rather than lost to an update.
-        if (args0.Kind != ExtendedActivationKind.Protocol
+        if (activationArgs.Kind != ExtendedActivationKind.Protocol
             && UpdateLauncher.TryLaunchPendingUpdate())
         {
             return 0;
