@@ -273,7 +273,7 @@ public sealed partial class Nv12PreviewRenderer : IDisposable
         for (int row = 0; row < height; row++)
         {
             Buffer.MemoryCopy(srcBase + (long)row * stride,
-                              (byte*)mapped.DataPointer + row * (long)mapped.RowPitch,
+                              (byte*)mapped.DataPointer + row * mapped.RowPitch,
                               width, width);
         }
         _context.Unmap(_luma!, 0);
@@ -286,7 +286,7 @@ public sealed partial class Nv12PreviewRenderer : IDisposable
         for (int row = 0; row < chromaRows; row++)
         {
             Buffer.MemoryCopy(uvBase + (long)row * stride,
-                              (byte*)mappedUv.DataPointer + row * (long)mappedUv.RowPitch,
+                              (byte*)mappedUv.DataPointer + row * mappedUv.RowPitch,
                               width, width); // width == W/2 RG pairs == W bytes
         }
         _context.Unmap(_chroma!, 0);
@@ -523,8 +523,7 @@ public sealed partial class Nv12PreviewRenderer : IDisposable
         if (_swapChain2 is null) return;
         float sx = (float)Math.Max(1, Volatile.Read(ref _compositionScaleX));
         float sy = (float)Math.Max(1, Volatile.Read(ref _compositionScaleY));
-        var transform = System.Numerics.Matrix3x2.CreateScale(1f / sx, 1f / sy);
-        _swapChain2.MatrixTransform = transform;
+        _swapChain2.MatrixTransform = System.Numerics.Matrix3x2.CreateScale(1f / sx, 1f / sy);
     }
 
     public void Dispose()
