@@ -164,7 +164,7 @@ public sealed class FilterSettings {
     public float Gain = 1f;
     public string DebugMode = "off";
     public bool Enabled = true;
-    public float PerspectiveStrength = 0.55f;
+    public float PerspectiveStrength = SettingsStore.DefaultPerspectiveStrength;
     public bool MaskBypass;
     public QualityPresetId Quality;
     public ToneId Tone;

@@ -16,10 +16,7 @@ public sealed class RetouchSettings
     public bool MaskBypass;
     public float Sharpen;
     public uint Tone;
-    /// <summary>
-    /// Matches SettingsStore.DefaultPerspectiveStrength.
-    /// </summary>
-    public float PerspectiveStrength = 0.55f;
+    public float PerspectiveStrength = SettingsStore.DefaultPerspectiveStrength;
     /// <summary>
     /// A shallow copy is enough because every field is a value type.
     /// </summary>
